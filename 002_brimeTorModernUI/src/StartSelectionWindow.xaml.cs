@@ -28,6 +28,7 @@ public partial class StartSelectionWindow : Window
 
     private void Config_Click(object sender, RoutedEventArgs e)
     {
+        new SettingsWindow { Owner = this, DataContext = DataContext }.ShowDialog();
     }
 
     private void Avvia_Click(object sender, RoutedEventArgs e)

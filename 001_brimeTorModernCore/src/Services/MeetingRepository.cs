@@ -85,7 +85,7 @@ public class MeetingRepository : IMeetingRepository
         }
     }
 
-    private static int GetWeekNumber(System.DateTime date)
+    public static int GetWeekNumber(System.DateTime date)
     {
         // Uses the current culture's calendar, so the week number can differ if the culture's
         // calendar is not Gregorian.

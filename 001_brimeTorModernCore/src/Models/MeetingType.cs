@@ -1,0 +1,7 @@
+namespace brimeTor.Modern.Core.Models;
+
+public enum MeetingType
+{
+    Midweek,
+    Weekend
+}

@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace brimeTor.Modern.UI;
+
+public partial class MainWindow : Window
+{
+    public MainWindow()
+    {
+        InitializeComponent();
+    }
+}
