@@ -81,9 +81,8 @@ public partial class StopwatchViewModel : ObservableObject
         _webServer = webServer;
 
         // The settings sit beside the archived meetings, in the same user data folder.
-        string userDataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "brimeTor-Modern");
-        Directory.CreateDirectory(userDataDir);
-        _settingsPath = Path.Combine(userDataDir, "settings.json");
+        Directory.CreateDirectory(MeetingRepository.UserDataDir);
+        _settingsPath = Path.Combine(MeetingRepository.UserDataDir, "settings.json");
         _savedSettings = File.Exists(_settingsPath) ? File.ReadAllText(_settingsPath) : JsonSerializer.Serialize(CurrentSettings());
         CancelSettings();
 
@@ -242,11 +241,11 @@ public partial class StopwatchViewModel : ObservableObject
     private void EndMeeting()
     {
         _meetingEnded = true;
-        // A zero-length part under the closing title leaves the second screen without a timer.
+        // A zero-length part under the closing title leaves the second screen without a timer;
+        // Stop's last tick pushes the ended state.
         _engine.Start(MeetingEndedTitle, TimeSpan.Zero, true);
         _engine.Stop();
         SaveProgram();
-        BroadcastState();
     }
 
     private void Engine_Ticked(object? sender, StopwatchTickEventArgs e)

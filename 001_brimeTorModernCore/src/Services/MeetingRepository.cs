@@ -10,11 +10,12 @@ public class MeetingRepository : IMeetingRepository
 {
     private readonly string _meetingsDir;
 
+    public static string UserDataDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "brimeTor-Modern");
+
     public MeetingRepository()
     {
         // The folder is created on construction, so later reads and writes can assume it exists.
-        string userDataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "brimeTor-Modern");
-        _meetingsDir = Path.Combine(userDataDir, "meetings");
+        _meetingsDir = Path.Combine(UserDataDir, "meetings");
         Directory.CreateDirectory(_meetingsDir);
     }
 
