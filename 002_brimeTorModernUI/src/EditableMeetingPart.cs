@@ -176,11 +176,12 @@ public partial class EditableMeetingPart : ObservableObject
                 }
             }
 
-            // A trailing number with no unit counts as minutes, so "90" is 90 minutes and "2h5" is
-            // 2h 5m.
+            // A trailing number with no unit counts as minutes, or as seconds once minutes are
+            // given, so "90" is 90 minutes, "2h5" is 2h 5m and "1m 30" is 90 seconds.
             if (!string.IsNullOrEmpty(currentNum) && int.TryParse(currentNum, out int defaultVal))
             {
-                m = defaultVal;
+                if (text.Contains('m')) s = defaultVal;
+                else m = defaultVal;
             }
 
             if (h > 0 || m > 0 || s > 0)

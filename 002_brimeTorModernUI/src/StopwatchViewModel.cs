@@ -74,6 +74,9 @@ public partial class StopwatchViewModel : ObservableObject
     [ObservableProperty]
     private string _remainingText = "00:00";
 
+    [ObservableProperty]
+    private string _saveErrorText = string.Empty;
+
     public StopwatchViewModel(StopwatchEngine engine, IMeetingRepository repository, WebServerService webServer)
     {
         _engine = engine;
@@ -206,13 +209,21 @@ public partial class StopwatchViewModel : ObservableObject
     {
         if (_meetingCongregation == null) return;
 
-        _repository.SaveMeetingProgram(new MeetingProgram
+        try
         {
-            CongregationId = _meetingCongregation.Id,
-            Date = _meetingDate,
-            Type = _meetingType,
-            Parts = Parts.Select(p => p.ToMeetingPart()).ToList()
-        }, LanguageCode);
+            _repository.SaveMeetingProgram(new MeetingProgram
+            {
+                CongregationId = _meetingCongregation.Id,
+                Date = _meetingDate,
+                Type = _meetingType,
+                Parts = Parts.Select(p => p.ToMeetingPart()).ToList()
+            }, LanguageCode);
+            SaveErrorText = string.Empty;
+        }
+        catch (Exception ex)
+        {
+            SaveErrorText = "Errore nel salvare il programma: " + ex.Message;
+        }
     }
 
     private void StartPartFrom(int index)

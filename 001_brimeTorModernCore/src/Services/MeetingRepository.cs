@@ -63,13 +63,14 @@ public class MeetingRepository : IMeetingRepository
         {
             var options = new JsonSerializerOptions { WriteIndented = true };
             string json = JsonSerializer.Serialize(program, options);
-            // Failures are only logged, so callers cannot tell a failed save from a successful
-            // one.
             File.WriteAllText(path, json);
         }
         catch (Exception ex)
         {
+            // Failures are logged and passed on, so callers can tell a failed save from a
+            // successful one.
             System.Console.WriteLine("Errore nel salvare il programma: " + ex.Message);
+            throw;
         }
     }
 

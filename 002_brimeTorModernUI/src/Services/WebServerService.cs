@@ -10,6 +10,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 
 namespace brimeTor.Modern.UI.Services
 {
@@ -93,16 +94,18 @@ namespace brimeTor.Modern.UI.Services
 
                             try
                             {
+                                var stopping = context.RequestServices.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping;
                                 var buffer = new byte[1024 * 4];
                                 // The loop only watches for the close handshake. Incoming data is
                                 // read into the reused 4 KB buffer and discarded, so longer
                                 // messages are simply consumed in chunks.
                                 while (webSocket.State == WebSocketState.Open)
                                 {
-                                    // CancellationToken.None means this waits until the client
-                                    // sends something, closes, or the connection fails. A dropped
-                                    // connection throws, and the catch below swallows it.
-                                    var result = await webSocket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+                                    // This waits until the client sends something, closes, or the
+                                    // connection fails, or until the host stops, so StopAsync ends
+                                    // open connections at once. A dropped or cancelled connection
+                                    // throws, and the catch below swallows it.
+                                    var result = await webSocket.ReceiveAsync(new ArraySegment<byte>(buffer), stopping);
                                     if (result.MessageType == WebSocketMessageType.Close)
                                     {
                                         break;
@@ -1308,7 +1311,7 @@ namespace brimeTor.Modern.UI.Services
                     onTrackContainer.style.display = 'block';
                     onTrackValue.innerText = data.onTrackDeviationText || '0m 0s (In orario)';
                     onTrackValue.style.color = data.onTrackColor || 'var(--slate-400)';
-                    onTrackPointer.style.left = `${data.onTrackLeftPercent || 50}%`;
+                    onTrackPointer.style.left = `${data.onTrackLeftPercent ?? 50}%`;
                     onTrackPointer.style.borderColor = data.onTrackColor || 'var(--slate-700)';
                 } else {
                     onTrackContainer.style.display = 'none';
