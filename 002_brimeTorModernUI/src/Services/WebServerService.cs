@@ -454,7 +454,7 @@ namespace brimeTor.Modern.UI.Services
             transition: left 0.4s cubic-bezier(0.1, 0.8, 0.3, 1), border-color 0.3s ease;
         }
 
-        /* Meeting-End Projection (Budget 2) */
+        /* Meeting-End Projection */
         .projection-container {
             width: 100%;
             padding: 10px 22px 14px 22px;
@@ -634,7 +634,7 @@ namespace brimeTor.Modern.UI.Services
             100% { transform: scale(1.02); text-shadow: 0 0 50px rgba(239, 68, 68, 0.75); }
         }
 
-        /* Progress Bar Upgrade */
+        /* Progress Bar */
         .progress-container {
             width: 100%;
             margin: 1.5rem 0 1rem 0;
@@ -779,7 +779,7 @@ namespace brimeTor.Modern.UI.Services
             overflow-y: auto;
             display: flex;
             flex-direction: column;
-            gap: 12px; /* Increased from 8px to give more space/air */
+            gap: 12px;
             padding-right: 2px;
             touch-action: pan-y; /* Inherit pan-y touch behavior on list */
             -webkit-user-select: none;
@@ -805,8 +805,8 @@ namespace brimeTor.Modern.UI.Services
             width: 100%;
             background: rgba(255, 255, 255, 0.02);
             border: 1px solid rgba(255, 255, 255, 0.04);
-            border-radius: 14px; /* Increased from 12px */
-            padding: 14px 16px; /* Increased padding from 10px 12px for more space/air */
+            border-radius: 14px;
+            padding: 14px 16px;
             min-height: 58px; /* High row height to fit actual times and saved/overtimes beautifully */
             display: flex;
             align-items: center;
@@ -1049,7 +1049,7 @@ namespace brimeTor.Modern.UI.Services
             </div>
         </div>
 
-        <!-- Meeting-End Projection (Budget 2): fine adunanza stimata vs target -->
+        <!-- Meeting-End Projection: fine adunanza stimata vs target -->
         <div class=""projection-container"" id=""projectionContainer"" style=""display: none;"">
             <div class=""projection-header"">
                 <span class=""projection-title"">FINE ADUNANZA</span>
@@ -1317,7 +1317,7 @@ namespace brimeTor.Modern.UI.Services
                     onTrackContainer.style.display = 'none';
                 }
 
-                // --- MEETING-END PROJECTION (Budget 2) UPDATE ---
+                // --- MEETING-END PROJECTION UPDATE ---
                 const projectionContainer = document.getElementById('projectionContainer');
                 if (data.isProjectionVisible) {
                     projectionContainer.style.display = 'block';
