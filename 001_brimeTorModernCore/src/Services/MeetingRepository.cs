@@ -19,7 +19,7 @@ public class MeetingRepository : IMeetingRepository
         Directory.CreateDirectory(_meetingsDir);
     }
 
-    private string GetFilePath(System.Guid congregationId, int year, int weekNumber, string languageCode, MeetingType type)
+    private string GetFilePath(Guid congregationId, int year, int weekNumber, string languageCode, MeetingType type)
     {
         // The file name is the only index: same congregation, year, week, lowercased language and
         // lowercased type always map to one file, so a second save overwrites the first.
@@ -27,12 +27,12 @@ public class MeetingRepository : IMeetingRepository
         return Path.Combine(_meetingsDir, fileName);
     }
 
-    public bool MeetingProgramExists(System.Guid congregationId, int year, int weekNumber, string languageCode, MeetingType type)
+    public bool MeetingProgramExists(Guid congregationId, int year, int weekNumber, string languageCode, MeetingType type)
     {
         return File.Exists(GetFilePath(congregationId, year, weekNumber, languageCode, type));
     }
 
-    public MeetingProgram? LoadMeetingProgram(System.Guid congregationId, int year, int weekNumber, string languageCode, MeetingType type)
+    public MeetingProgram? LoadMeetingProgram(Guid congregationId, int year, int weekNumber, string languageCode, MeetingType type)
     {
         string path = GetFilePath(congregationId, year, weekNumber, languageCode, type);
         // A missing file returns null without touching the catch path; unreadable or malformed
@@ -46,7 +46,7 @@ public class MeetingRepository : IMeetingRepository
         }
         catch (Exception ex)
         {
-            System.Console.WriteLine("Errore nel caricamento del programma archiviato: " + ex.Message);
+            Console.WriteLine("Errore nel caricamento del programma archiviato: " + ex.Message);
             return null;
         }
     }
@@ -69,12 +69,12 @@ public class MeetingRepository : IMeetingRepository
         {
             // Failures are logged and passed on, so callers can tell a failed save from a
             // successful one.
-            System.Console.WriteLine("Errore nel salvare il programma: " + ex.Message);
+            Console.WriteLine("Errore nel salvare il programma: " + ex.Message);
             throw;
         }
     }
 
-    public void DeleteMeetingProgram(System.Guid congregationId, int year, int weekNumber, string languageCode, MeetingType type)
+    public void DeleteMeetingProgram(Guid congregationId, int year, int weekNumber, string languageCode, MeetingType type)
     {
         string path = GetFilePath(congregationId, year, weekNumber, languageCode, type);
         try
@@ -83,11 +83,11 @@ public class MeetingRepository : IMeetingRepository
         }
         catch (Exception ex)
         {
-            System.Console.WriteLine("Errore nell'eliminare il programma archiviato: " + ex.Message);
+            Console.WriteLine("Errore nell'eliminare il programma archiviato: " + ex.Message);
         }
     }
 
-    public static int GetWeekNumber(System.DateTime date)
+    public static int GetWeekNumber(DateTime date)
     {
         // Uses the current culture's calendar, so the week number can differ if the culture's
         // calendar is not Gregorian.
